@@ -731,6 +731,7 @@ namespace ObreRel.DSim
 			dSimColumns.RearZ = -1;
 			dSimColumns.FrontXYZ = -1;
 			dSimColumns.RearXYZ = -1;
+			coordinateCombo = VehicleCoordinateCombination.None;
 
 			if (columnNames.Length < 3)
 			{
@@ -1627,7 +1628,7 @@ namespace ObreRel.DSim
 				// Else, look for the element in the
 				// list closest to the selected start time
 				// index 1 is the first step in lieu of index 0 - 1
-				int compareStep = 0;
+				int compareStep = vehicles[i].Steps.Count - 1;
 				for (int j = 0; j < vehicles[i].Steps.Count; j++)
 				{
 					if (vehicles[i].Steps[j] > startTime)
@@ -1635,7 +1636,7 @@ namespace ObreRel.DSim
 						// Keeps the last step at or before startTime by removing everything before
 						// it. For example, steps 0, 1, 2, 3 with a start of 1.5 find j = 2, so
 						// only index 0 is removed and 1.0 is kept. If no step is later than
-						// startTime, compareStep stays 0 and nothing is trimmed.
+						// startTime, only the last step is kept.
 						compareStep = j - 1;
 						break;
 					}
@@ -1982,8 +1983,8 @@ namespace ObreRel.DSim
 					while (vc2 < vehicles[vehicleIndex].Steps.Count)
 					{
 						retVal[rc2] = vehicles[vehicleIndex].Steps[vc2];
-						retVal[rc2 + 1] = vehicles[vehicleIndex].Rx[vc2];
-						retVal[rc2 + 2] = vehicles[vehicleIndex].Ry[vc2];
+						retVal[rc2 + 4] = vehicles[vehicleIndex].Rx[vc2];
+						retVal[rc2 + 5] = vehicles[vehicleIndex].Ry[vc2];
 						vc2++;
 						rc2 += 7;
 					}
@@ -2007,9 +2008,9 @@ namespace ObreRel.DSim
 					while (vc4 < vehicles[vehicleIndex].Steps.Count)
 					{
 						retVal[rc4] = vehicles[vehicleIndex].Steps[vc4];
-						retVal[rc4 + 1] = vehicles[vehicleIndex].Rx[vc4];
-						retVal[rc4 + 2] = vehicles[vehicleIndex].Ry[vc4];
-						retVal[rc4 + 3] = vehicles[vehicleIndex].Rz[vc4];
+						retVal[rc4 + 4] = vehicles[vehicleIndex].Rx[vc4];
+						retVal[rc4 + 5] = vehicles[vehicleIndex].Ry[vc4];
+						retVal[rc4 + 6] = vehicles[vehicleIndex].Rz[vc4];
 						vc4++;
 						rc4 += 7;
 					}
