@@ -18,6 +18,7 @@ namespace ObreRel.DSim.Tests
 		private const String NewerRoles = "SIMSEC NO VEHTYPE - - - - - - COORDFRONT COORDREAR";
 		private const String OlderRoles = "t VehNr VehType FrontX FrontY FrontZ RearX RearY RearZ - -";
 		private const String WideRoles = "SIMSEC NO VEHTYPE FX FY FZ RX RY RZ COORDFRONT COORDREAR";
+		private const String NewerHeader = "$VEHICLE:SIMSEC;NO;VEHTYPE;COORDFRONT;COORDREAR";
 		private const String WideHeader = "$VEHICLE:SIMSEC;NO;VEHTYPE;FX;FY;FZ;RX;RY;RZ;COORDFRONT;COORDREAR";
 
 		/// <summary>
@@ -96,11 +97,16 @@ namespace ObreRel.DSim.Tests
 			return import;
 		}
 
-		private static void Process(Import import, Action<Import> afterRead = null)
+		/// <summary>
+		/// Makes the caller's calls from Read on, applying the settings before Read or after it.
+		/// </summary>
+		private static void Process(Import import, Action<Import> settings = null, Boolean afterRead = false)
 		{
+			if (settings != null && !afterRead)
+				settings(import);
 			import.Read();
-			if (afterRead != null)
-				afterRead(import);
+			if (settings != null && afterRead)
+				settings(import);
 			Assert.True(import.FillSelection(true));
 			Assert.True(import.SetSelection());
 			import.ProcessImport();
@@ -197,7 +203,7 @@ namespace ObreRel.DSim.Tests
 		[Fact]
 		public void GetTimeResolution_IsTheGapBetweenAVehiclesFirstTwoRows()
 		{
-			String[] lines = Newer("$VEHICLE:SIMSEC;NO;VEHTYPE;COORDFRONT;COORDREAR", "10.0;1;100;0 0 0;4 0 0", "10.0;2;100;0 0 0;4 0 0", "10.1;2;100;0 0 0;4 0 0", "10.5;1;100;0 0 0;4 0 0");
+			String[] lines = Newer(NewerHeader, "10.0;1;100;0 0 0;4 0 0", "10.0;2;100;0 0 0;4 0 0", "10.1;2;100;0 0 0;4 0 0", "10.5;1;100;0 0 0;4 0 0");
 			Assert.Equal(0.1f, Open(lines, NewerRoles).GetTimeResolution());
 
 			Import unready = Create();
@@ -319,11 +325,9 @@ namespace ObreRel.DSim.Tests
 		[InlineData(true, true, 2f, 2.5f, "1:2@20|2:2.5@25")]
 		public void StartAndEndTime_TrimTheSteps_AndDropVehiclesOutsideTheRange(Boolean afterRead, Boolean singleRead, float start, float end, String expected)
 		{
-			Import import = Open(Newer("$VEHICLE:SIMSEC;NO;VEHTYPE;COORDFRONT;COORDREAR", Rows(1, 0, 2, 0.5f).Concat(Rows(2, 2.5f, 3, 0.5f)).Concat(Rows(3, 0, 0.5f, 0.5f)).ToArray()), NewerRoles, singleRead);
+			Import import = Open(Newer(NewerHeader, Rows(1, 0, 2, 0.5f).Concat(Rows(2, 2.5f, 3, 0.5f)).Concat(Rows(3, 0, 0.5f, 0.5f)).ToArray()), NewerRoles, singleRead);
 			Action<Import> range = i => { i.StartTime = start; i.EndTime = end; };
-			if (!afterRead)
-				range(import);
-			Process(import, afterRead ? range : null);
+			Process(import, range, afterRead);
 
 			Assert.Equal(expected, Describe(import));
 		}
@@ -336,11 +340,9 @@ namespace ObreRel.DSim.Tests
 		[InlineData(true, true, 0.5f, 1, "1:0@0,0.5@5,1@10")]
 		public void StepIncrement_KeepsTheStepsOnItsGridAtTheTimeAccuracy(Boolean afterRead, Boolean singleRead, float increment, int accuracy, String expected)
 		{
-			Import import = Open(Newer("$VEHICLE:SIMSEC;NO;VEHTYPE;COORDFRONT;COORDREAR", Rows(1, 0, 1, 0.25f).ToArray()), NewerRoles, singleRead);
+			Import import = Open(Newer(NewerHeader, Rows(1, 0, 1, 0.25f).ToArray()), NewerRoles, singleRead);
 			Action<Import> grid = i => { i.StepIncrement = increment; i.TimeAccuracy = accuracy; };
-			if (!afterRead)
-				grid(import);
-			Process(import, afterRead ? grid : null);
+			Process(import, grid, afterRead);
 
 			Assert.Equal(expected, Describe(import));
 		}
@@ -348,7 +350,7 @@ namespace ObreRel.DSim.Tests
 		[Fact]
 		public void StepThreshold_RemovesVehiclesWithFewerSteps()
 		{
-			Import import = Open(Newer("$VEHICLE:SIMSEC;NO;VEHTYPE;COORDFRONT;COORDREAR", Rows(1, 0, 1.5f, 0.5f).Concat(Rows(2, 0, 1, 0.5f)).Concat(Rows(3, 0, 0.5f, 0.5f)).ToArray()), NewerRoles);
+			Import import = Open(Newer(NewerHeader, Rows(1, 0, 1.5f, 0.5f).Concat(Rows(2, 0, 1, 0.5f)).Concat(Rows(3, 0, 0.5f, 0.5f)).ToArray()), NewerRoles);
 			import.StepThreshold = 3;
 			Process(import);
 
