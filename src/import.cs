@@ -591,31 +591,36 @@ namespace ObreRel.DSim
 
 			var vehicleStep = new Dictionary<int, decimal>();
 			String line;		
-			while ((line = fileReader.ReadLine()) != null)
+			try
 			{
-				if (String.IsNullOrEmpty(line))
-					continue;
-
-				string[] lineParts = line.Split(dataDelimiter);
-				int vehicleNumber = int.Parse(lineParts[dSimColumns.VehicleNumber], CultureInfo.InvariantCulture);
-
-				if (vehicleStep.ContainsKey(vehicleNumber))
+				while ((line = fileReader.ReadLine()) != null)
 				{
-					decimal prevStepTime = vehicleStep[vehicleNumber];
-					// Takes the gap between a vehicle's first two rows as the resolution. It is
-					// computed in decimal so that, for example, 10.1 - 10.0 gives exactly 0.1. It
-					// stays -1 if no vehicle appears twice.
-					resolution = Decimal.ToSingle(Decimal.Parse(lineParts[dSimColumns.TimeStep], CultureInfo.InvariantCulture) - prevStepTime);
-					break;
-				}
+					if (String.IsNullOrEmpty(line))
+						continue;
+
+					string[] lineParts = line.Split(dataDelimiter);
+					int vehicleNumber = int.Parse(lineParts[dSimColumns.VehicleNumber], CultureInfo.InvariantCulture);
+
+					if (vehicleStep.ContainsKey(vehicleNumber))
+					{
+						decimal prevStepTime = vehicleStep[vehicleNumber];
+						// Takes the gap between a vehicle's first two rows as the resolution. It is
+						// computed in decimal so that, for example, 10.1 - 10.0 gives exactly 0.1. It
+						// stays -1 if no vehicle appears twice.
+						resolution = Decimal.ToSingle(Decimal.Parse(lineParts[dSimColumns.TimeStep], CultureInfo.InvariantCulture) - prevStepTime);
+						break;
+					}
 				
-				vehicleStep.Add(vehicleNumber, decimal.Parse(lineParts[dSimColumns.TimeStep], CultureInfo.InvariantCulture));
+					vehicleStep.Add(vehicleNumber, decimal.Parse(lineParts[dSimColumns.TimeStep], CultureInfo.InvariantCulture));
+				}
+			}
+			finally
+			{
+				fileReader.Close();
+				fileStream.Close();
 			}
 			vehicleStep.Clear();
 			vehicleStep = null;
-
-			fileReader.Close();
-			fileStream.Close();
 
 			return resolution;
 		}
@@ -805,8 +810,6 @@ namespace ObreRel.DSim
 					return false;
 				}
 			}
-			dSimColumns.NumberToRead = columnNames.Length;
-
 			// The combined columns are checked first and take precedence over separate X/Y/Z
 			// selections. The remaining branches need an exact match of which columns are present
 			// and which are absent.
@@ -855,6 +858,7 @@ namespace ObreRel.DSim
 				return false;
 			}
 
+			dSimColumns.NumberToRead = columnNames.Length;
 			numColumnsToRead = columnNames.Length;
 
 			// (B)
@@ -967,13 +971,18 @@ namespace ObreRel.DSim
 
 			fileStream.Seek(offsetToData, SeekOrigin.Begin);
 			Int64 linesRead = 0;
-			if (useSingleRead)
-				linesRead = ScanSingle(fileReader, pctStep);
-			else 
-				linesRead = ScanDouble(fileReader, pctStep);
-
-			fileReader.Close();
-			fileStream.Close();
+			try
+			{
+				if (useSingleRead)
+					linesRead = ScanSingle(fileReader, pctStep);
+				else 
+					linesRead = ScanDouble(fileReader, pctStep);
+			}
+			finally
+			{
+				fileReader.Close();
+				fileStream.Close();
+			}
 			
 			
 			if (controlProgressBar != null)
@@ -1441,36 +1450,41 @@ namespace ObreRel.DSim
 			Int64 linesRead = 0;
 			Int64 totalBytes = 0;
 			string line;
-			while ((line = fileReader.ReadLine()) != null)
+			try
 			{
-				if (!String.IsNullOrEmpty(line))
-					if (lineHash.ContainsKey(linesRead))
-						ExtractCoordinates(line);
-				// Empty lines are counted too, so these line indexes match the ones recorded
-				// during the scan. Both passes start counting at 0 from the same offset, and the
-				// keys in lineHash depend on that.
-				linesRead++;
+				while ((line = fileReader.ReadLine()) != null)
+				{
+					if (!String.IsNullOrEmpty(line))
+						if (lineHash.ContainsKey(linesRead))
+							ExtractCoordinates(line);
+					// Empty lines are counted too, so these line indexes match the ones recorded
+					// during the scan. Both passes start counting at 0 from the same offset, and the
+					// keys in lineHash depend on that.
+					linesRead++;
 				
 
-				// the maximum length of the line and difference in location
-				// from the underlying stream track where this algorithm is
-				// on the physsical file, including linebreak,
-				// so far as read from the buffered text reader below
-				totalBytes += line.Length + 2;
+					// the maximum length of the line and difference in location
+					// from the underlying stream track where this algorithm is
+					// on the physsical file, including linebreak,
+					// so far as read from the buffered text reader below
+					totalBytes += line.Length + 2;
 
-				if (controlProgressBar != null && totalBytes > currentValue)
-				{
-					if (controlProgressBar.Value + 1 > controlProgressBar.Maximum)
-						controlProgressBar.Value = controlProgressBar.Maximum;
-					else
-						controlProgressBar.Value += 1;
-					currentValue += onePercent;
-					Application.DoEvents();
+					if (controlProgressBar != null && totalBytes > currentValue)
+					{
+						if (controlProgressBar.Value + 1 > controlProgressBar.Maximum)
+							controlProgressBar.Value = controlProgressBar.Maximum;
+						else
+							controlProgressBar.Value += 1;
+						currentValue += onePercent;
+						Application.DoEvents();
+					}
 				}
 			}
-
-			fileReader.Close();
-			fileStream.Close();
+			finally
+			{
+				fileReader.Close();
+				fileStream.Close();
+			}
 
 			if (controlProgressBar != null)
 				controlProgressBar.Value = 0;

@@ -190,6 +190,8 @@ namespace ObreRel.DSim.Tests
 
 			Assert.False(import.SetColumns(columns.Split(' ')));
 			Assert.Equal(message, import.ErrorMessage);
+			// A failed choice leaves nothing to read with.
+			Assert.Equal(0, import.Read());
 		}
 
 		[Fact]
