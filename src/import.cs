@@ -1977,11 +1977,13 @@ namespace ObreRel.DSim
 			// Seven slots per step: time, Fx, Fy, Fz, Rx, Ry, Rz. Slots without a column for the
 			// current combination stay 0.
 			float[] retVal = new float[7 * vehicles[vehicleIndex].Steps.Count];
+			int vc;
+			int rc;
 			switch (coordinateCombo)
 			{
 				case VehicleCoordinateCombination.Front2d:
-					int vc = 0;
-					int rc = 0;
+					vc = 0;
+					rc = 0;
 					while (vc < vehicles[vehicleIndex].Steps.Count)
 					{
 						retVal[rc] = vehicles[vehicleIndex].Steps[vc];
@@ -1992,71 +1994,71 @@ namespace ObreRel.DSim
 					}
 					break;
 				case VehicleCoordinateCombination.Rear2d:
-					int vc2 = 0;
-					int rc2 = 0;
-					while (vc2 < vehicles[vehicleIndex].Steps.Count)
+					vc = 0;
+					rc = 0;
+					while (vc < vehicles[vehicleIndex].Steps.Count)
 					{
-						retVal[rc2] = vehicles[vehicleIndex].Steps[vc2];
-						retVal[rc2 + 4] = vehicles[vehicleIndex].Rx[vc2];
-						retVal[rc2 + 5] = vehicles[vehicleIndex].Ry[vc2];
-						vc2++;
-						rc2 += 7;
+						retVal[rc] = vehicles[vehicleIndex].Steps[vc];
+						retVal[rc + 4] = vehicles[vehicleIndex].Rx[vc];
+						retVal[rc + 5] = vehicles[vehicleIndex].Ry[vc];
+						vc++;
+						rc += 7;
 					}
 					break;
 				case VehicleCoordinateCombination.Front3d:
-					int vc3 = 0;
-					int rc3 = 0;
-					while (vc3 < vehicles[vehicleIndex].Steps.Count)
+					vc = 0;
+					rc = 0;
+					while (vc < vehicles[vehicleIndex].Steps.Count)
 					{
-						retVal[rc3] = vehicles[vehicleIndex].Steps[vc3];
-						retVal[rc3 + 1] = vehicles[vehicleIndex].Fx[vc3];
-						retVal[rc3 + 2] = vehicles[vehicleIndex].Fy[vc3];
-						retVal[rc3 + 3] = vehicles[vehicleIndex].Fz[vc3];
-						vc3++;
-						rc3 += 7;
+						retVal[rc] = vehicles[vehicleIndex].Steps[vc];
+						retVal[rc + 1] = vehicles[vehicleIndex].Fx[vc];
+						retVal[rc + 2] = vehicles[vehicleIndex].Fy[vc];
+						retVal[rc + 3] = vehicles[vehicleIndex].Fz[vc];
+						vc++;
+						rc += 7;
 					}
 					break;
 				case VehicleCoordinateCombination.Rear3d:
-					int vc4 = 0;
-					int rc4 = 0;
-					while (vc4 < vehicles[vehicleIndex].Steps.Count)
+					vc = 0;
+					rc = 0;
+					while (vc < vehicles[vehicleIndex].Steps.Count)
 					{
-						retVal[rc4] = vehicles[vehicleIndex].Steps[vc4];
-						retVal[rc4 + 4] = vehicles[vehicleIndex].Rx[vc4];
-						retVal[rc4 + 5] = vehicles[vehicleIndex].Ry[vc4];
-						retVal[rc4 + 6] = vehicles[vehicleIndex].Rz[vc4];
-						vc4++;
-						rc4 += 7;
+						retVal[rc] = vehicles[vehicleIndex].Steps[vc];
+						retVal[rc + 4] = vehicles[vehicleIndex].Rx[vc];
+						retVal[rc + 5] = vehicles[vehicleIndex].Ry[vc];
+						retVal[rc + 6] = vehicles[vehicleIndex].Rz[vc];
+						vc++;
+						rc += 7;
 					}
 					break;
 				case VehicleCoordinateCombination.FrontAndRear2d:
-					int vc5 = 0;
-					int rc5 = 0;
-					while (vc5 < vehicles[vehicleIndex].Steps.Count)
+					vc = 0;
+					rc = 0;
+					while (vc < vehicles[vehicleIndex].Steps.Count)
 					{
-						retVal[rc5] = vehicles[vehicleIndex].Steps[vc5];
-						retVal[rc5 + 1] = vehicles[vehicleIndex].Fx[vc5];
-						retVal[rc5 + 2] = vehicles[vehicleIndex].Fy[vc5];
-						retVal[rc5 + 4] = vehicles[vehicleIndex].Rx[vc5];
-						retVal[rc5 + 5] = vehicles[vehicleIndex].Ry[vc5];
-						vc5++;
-						rc5 += 7;
+						retVal[rc] = vehicles[vehicleIndex].Steps[vc];
+						retVal[rc + 1] = vehicles[vehicleIndex].Fx[vc];
+						retVal[rc + 2] = vehicles[vehicleIndex].Fy[vc];
+						retVal[rc + 4] = vehicles[vehicleIndex].Rx[vc];
+						retVal[rc + 5] = vehicles[vehicleIndex].Ry[vc];
+						vc++;
+						rc += 7;
 					}
 					break;
 				case VehicleCoordinateCombination.FrontAndRear3d:
-					int vc6 = 0;
-					int rc6 = 0;
-					while (vc6 < vehicles[vehicleIndex].Steps.Count)
+					vc = 0;
+					rc = 0;
+					while (vc < vehicles[vehicleIndex].Steps.Count)
 					{
-						retVal[rc6] = vehicles[vehicleIndex].Steps[vc6];
-						retVal[rc6 + 1] = vehicles[vehicleIndex].Fx[vc6];
-						retVal[rc6 + 2] = vehicles[vehicleIndex].Fy[vc6];
-						retVal[rc6 + 3] = vehicles[vehicleIndex].Fz[vc6];
-						retVal[rc6 + 4] = vehicles[vehicleIndex].Rx[vc6];
-						retVal[rc6 + 5] = vehicles[vehicleIndex].Ry[vc6];
-						retVal[rc6 + 6] = vehicles[vehicleIndex].Rz[vc6];
-						vc6++;
-						rc6 += 7;
+						retVal[rc] = vehicles[vehicleIndex].Steps[vc];
+						retVal[rc + 1] = vehicles[vehicleIndex].Fx[vc];
+						retVal[rc + 2] = vehicles[vehicleIndex].Fy[vc];
+						retVal[rc + 3] = vehicles[vehicleIndex].Fz[vc];
+						retVal[rc + 4] = vehicles[vehicleIndex].Rx[vc];
+						retVal[rc + 5] = vehicles[vehicleIndex].Ry[vc];
+						retVal[rc + 6] = vehicles[vehicleIndex].Rz[vc];
+						vc++;
+						rc += 7;
 					}
 					break;
 			}
