@@ -1836,27 +1836,27 @@ namespace ObreRel.DSim
 			if (stepThreshold == 0)
 				return 0;
 
-			List<Vehicle> delChars = new List<Vehicle>();
+			List<Vehicle> removeList = new List<Vehicle>();
 			for (int i = 0; i < vehicles.Count; i++)
 			{
 				// Strictly fewer, so a vehicle with exactly stepThreshold steps is kept. A
 				// threshold of 0 disables the removal.
 				if (vehicles[i].Steps.Count < stepThreshold)
 				{
-					delChars.Add(vehicles[i]);
+					removeList.Add(vehicles[i]);
 				}
 			}
 
-			int ret = delChars.Count;
+			int ret = removeList.Count;
 			if (ret > 0)
 			{
-				for (int i = 0; i < delChars.Count; i++)
+				for (int i = 0; i < removeList.Count; i++)
 				{
-					delChars[i].ClearAll();
-					vehicles.Remove(delChars[i]);
+					removeList[i].ClearAll();
+					vehicles.Remove(removeList[i]);
 				}
 			}
-			delChars.Clear();
+			removeList.Clear();
 			return ret;			
 		}
 
