@@ -1968,7 +1968,7 @@ namespace ObreRel.DSim
 				for (int j = 0; j < vehicles[i].Ry.Count; j++)
 					vehicles[i].Ry[j] += shiftY;
 		}
-		#endregion private support methods
+		#endregion internal support methods
 
 		#region external support methods
 
@@ -2291,7 +2291,7 @@ namespace ObreRel.DSim
 			return (float)GetStepRotationDegreesDouble(x, y);
 		}
 
-		#endregion private support methods
+		#endregion external support methods
 
 		/// <summary>
 		/// Closes down the object and clears all vehicle collections.
