@@ -165,7 +165,7 @@ namespace ObreRel.DSim {
         /// </summary>
         /// <param name="stepList">An <see cref="ICollection{T}"/> of list indices which should be
         /// kept.</param>
-        /// <param name="readModeSingle">Whether <see cref="Reader.ReadModes.SingleStep"/> is
+        /// <param name="readModeSingle">Whether <see cref="Import.UseSingleRead"/> is
         /// active.</param>
         internal void RemoveByStepInterval(ICollection<int> stepList, bool readModeSingle) {
             // Keeps only the steps whose zero-based index is in stepList, in their original order.
@@ -184,7 +184,7 @@ namespace ObreRel.DSim {
             temporaryStepList.Clear();
             temporaryStepList = null;
 
-            // delete based on last-written-lines-position if SingleStep mode is off
+            // delete based on last-written-lines-position if the single read is off
             if (readModeSingle == false) {
                 var temporaryPositionList = new List<long>(stepList.Count);
                 for (int entry = 0; entry < Lines.Count; entry++) {
@@ -194,7 +194,7 @@ namespace ObreRel.DSim {
                 Lines.AddRange(temporaryPositionList);
                 temporaryPositionList.Clear();
                 temporaryPositionList = null;
-            // ...else if SingleStep mode is on, filter the coordinates in all allocated lists
+            // ...else if the single read is on, filter the coordinates in all allocated lists
             } else {
                 // Every allocated coordinate list is filtered by the same indices as Steps. This
                 // keeps index i in each list pointing at the same time step, as long as the lists
@@ -276,7 +276,7 @@ namespace ObreRel.DSim {
             if (Rx != null) Rx.RemoveRange(index, count);
             if (Ry != null) Ry.RemoveRange(index, count);
             if (Rz != null) Rz.RemoveRange(index, count);
-            // Lines is only cut when SingleStep mode is off, matching the filtering rule in
+            // Lines is only cut when the single read is off, matching the filtering rule in
             // RemoveByStepInterval.
             if (readModeSingle == false && Lines != null) Lines.RemoveRange(index, count);
         }
